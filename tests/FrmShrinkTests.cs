@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ShrinkImages;
+using Xunit;
+
+/// <summary>
+/// Drives a shown frmShrink through its own handlers, as its controls call them. Modal windows are
+/// closed by a WinForms timer: message boxes are recorded in Messages, a file dialog is answered.
+/// </summary>
+public class FrmShrinkTests : IDisposable
+{
+	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+	readonly frmShrink form = new frmShrink();
+	readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+	readonly List<string> Messages = new List<string>();
+
+	public FrmShrinkTests()
+	{
+		form.Show();
+	}
+
+	public void Dispose()
+	{
+		form.Dispose();
+		Directory.Delete(dir, true);
+	}
+
+	T Field<T>(string name)
+	{
+		return (T)typeof(frmShrink).GetField(name, Private).GetValue(form);
+	}
+
+	ListView List { get { return Field<ListView>("listView1"); } }
+
+	void Call(string handler, EventArgs e, string dialogAnswer = null)
+	{
+		var timer = new Timer { Interval = 50 };
+		timer.Tick += (s, a) => {
+			foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) {
+				FieldInfo text = open.GetType().GetField("msgbox_text", Private);
+				if (text == null) {
+					Control[] all = Descendants(open).ToArray();
+					all.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = dialogAnswer;
+					all.OfType<Button>().First(b => b.Text == "Open").PerformClick();
+				} else {
+					Messages.Add((string)text.GetValue(open));
+					open.Close();
+				}
+			}
+		};
+		timer.Start();
+		try {
+			typeof(frmShrink).GetMethod(handler, Private).Invoke(form, new object[] { form, e });
+		} finally {
+			timer.Dispose();
+		}
+	}
+
+	static IEnumerable<Control> Descendants(Control parent)
+	{
+		return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+	}
+
+	string Picture(string name, int width, int height, ImageFormat format)
+	{
+		string file = Path.Combine(dir, name);
+		using (var bmp = new Bitmap(width, height)) {
+			using (Graphics g = Graphics.FromImage(bmp)) {
+				g.Clear(Color.White);
+			}
+			bmp.Save(file, format);
+		}
+		return file;
+	}
+
+	void Shrink(params string[] files)
+	{
+		List.Items.Clear();
+		foreach (string file in files) {
+			List.Items.Add(file);
+		}
+		Call("cmdGo_Click", EventArgs.Empty);
+	}
+
+	static Size SizeOf(string file)
+	{
+		using (var img = Image.FromFile(file)) {
+			return img.Size;
+		}
+	}
+
+	void Drop(params string[] files)
+	{
+		var e = new DragEventArgs(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
+		Call("listView1_DragEnter", e);
+		Assert.Equal(DragDropEffects.All, e.Effect);
+		Call("listView1_DragDrop", e);
+	}
+
+	string[] Listed()
+	{
+		return List.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
+	}
+
+	[Fact]
+	public void Window_OpensWithItsImagesAndIcon()
+	{
+		ImageList images = Field<ImageList>("imgList");
+		Assert.Equal(new[] { "Add32.png", "Add16.png" }, images.Images.Keys.Cast<string>());
+		Assert.NotNull(Field<Button>("btnAdd").Image);
+		Assert.NotNull(form.Icon);
+		Assert.NotNull(Field<ToolStripMenuItem>("removeItemToolStripMenuItem").Image);
+		Assert.Equal(" Shrink Images - by Alex Morgan", form.Text);
+	}
+
+	[Fact]
+	public void AddImages_ListsTheFileChosenInTheDialogOnce()
+	{
+		string file = Picture("chosen.jpg", 4, 4, ImageFormat.Jpeg);
+		Call("btnAdd_Click", EventArgs.Empty, file);
+		Call("btnAdd_Click", EventArgs.Empty, file);
+		Assert.Equal(new[] { file }, Listed());
+		Assert.Empty(Messages);
+	}
+
+	[Fact]
+	public void DroppedFiles_AreListedOnceEach()
+	{
+		Drop("/pics/a.jpg", "/pics/b.jpg");
+		Drop("/pics/b.jpg", "/pics/c.jpg");
+		Assert.Equal(new[] { "/pics/a.jpg", "/pics/b.jpg", "/pics/c.jpg" }, Listed());
+	}
+
+	[Fact]
+	public void RemoveItem_RemovesTheSelectedRows_OrSaysNoneIsSelected()
+	{
+		Drop("/pics/a.jpg", "/pics/b.jpg", "/pics/c.jpg");
+		Call("removeItemToolStripMenuItem_Click", EventArgs.Empty);
+		Assert.Equal(new[] { "Please select an item to remove from the list." }, Messages);
+		Assert.Equal(3, List.Items.Count);
+
+		List.Items[0].Selected = true;
+		List.Items[2].Selected = true;
+		Call("removeItemToolStripMenuItem_Click", EventArgs.Empty);
+		Assert.Equal(new[] { "/pics/b.jpg" }, Listed());
+		Assert.Single(Messages);
+	}
+}
