@@ -385,7 +385,7 @@ namespace ShrinkImages
 				}
 				
 				Graphics objGraphics= Graphics.FromImage(objBMP);
-				objGraphics.DrawImage(objImgOriginal, 0, 0, objBMP.Width - 1, objBMP.Height - 1);
+				objGraphics.DrawImage(objImgOriginal, 0, 0, objBMP.Width, objBMP.Height);
 				objGraphics.Dispose();
 
 				EncoderParameters objEncoderParameters = new EncoderParameters(1);
@@ -414,11 +414,11 @@ namespace ShrinkImages
 					string sNewExt = sFilePart.Substring(sNameCheck.Length - 1);
 					if (chkConvert.Checked) { sNewExt = ".jpg"; }
 					string sPath = Path.GetDirectoryName(sFile);
-					sFile = sPath + "\\" + sNameCheck + sNewExt;
+					sFile = Path.Combine(sPath, sNameCheck + sNewExt);
 					// Probes numbered names until one is free, so an existing file is never
 					// overwritten in copy mode.
 					while (File.Exists(sFile)) {
-						sFile = sPath + "\\" + sNameCheck + intSuffix + sNewExt;
+						sFile = Path.Combine(sPath, sNameCheck + intSuffix + sNewExt);
 						intSuffix += 1;
 					}
 				}

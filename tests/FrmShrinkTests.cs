@@ -151,4 +151,98 @@ public class FrmShrinkTests : IDisposable
 		Assert.Equal(new[] { "/pics/b.jpg" }, Listed());
 		Assert.Single(Messages);
 	}
+
+	[Fact]
+	public void Shrink_FitsALargeImageIntoANewCopyBesideIt()
+	{
+		string file = Picture("big.jpg", 40, 30, ImageFormat.Jpeg);
+		Field<TextBox>("txtWidth").Text = "20";
+		Field<TextBox>("txtHeight").Text = "20";
+		Shrink(file);
+		Shrink(file);
+		Assert.Equal(new[] { "Images have been modified successfully.", "Images have been modified successfully." }, Messages);
+		Assert.Equal(new Size(20, 15), SizeOf(Path.Combine(dir, "biga.jpg")));
+		Assert.True(File.Exists(Path.Combine(dir, "biga1.jpg")));
+		using (var copy = new Bitmap(Path.Combine(dir, "biga.jpg"))) {
+			Assert.True(copy.GetPixel(19, 14).R > 200);
+		}
+	}
+
+	[Fact]
+	public void Shrink_NeverEnlarges_AndZeroKeepsTheSize()
+	{
+		string small = Picture("small.png", 10, 8, ImageFormat.Png);
+		string big = Picture("big.png", 40, 30, ImageFormat.Png);
+		Field<TextBox>("txtWidth").Text = "20";
+		Field<TextBox>("txtHeight").Text = "20";
+		Shrink(small);
+		Field<TextBox>("txtWidth").Text = "0";
+		Shrink(big);
+		Assert.Equal(new Size(10, 8), SizeOf(Path.Combine(dir, "smalla.png")));
+		Assert.Equal(new Size(40, 30), SizeOf(Path.Combine(dir, "biga.png")));
+	}
+
+	[Fact]
+	public void Shrink_ReplaceOriginalFile_WritesOverIt()
+	{
+		string file = Picture("photo.jpg", 40, 30, ImageFormat.Jpeg);
+		Field<TextBox>("txtWidth").Text = "20";
+		Field<CheckBox>("chkReplace").Checked = true;
+		Shrink(file);
+		Assert.Equal(new[] { file }, Directory.GetFiles(dir));
+		Assert.Equal(new Size(20, 15), SizeOf(file));
+	}
+
+	[Fact]
+	public void Shrink_ConvertToJpg_WritesAJpegCopy()
+	{
+		string file = Picture("shot.png", 10, 8, ImageFormat.Png);
+		Field<CheckBox>("chkConvert").Checked = true;
+		Shrink(file);
+		byte[] data = File.ReadAllBytes(Path.Combine(dir, "shota.jpg"));
+		Assert.Equal(new byte[] { 0xFF, 0xD8 }, data.Take(2));
+	}
+
+	[Fact]
+	public void Shrink_SavesAtTheCompressionQuality()
+	{
+		string file = Path.Combine(dir, "noise.jpg");
+		using (var bmp = new Bitmap(32, 32)) {
+			for (int i = 0; i < 32 * 32; i++) {
+				bmp.SetPixel(i % 32, i / 32, Color.FromArgb(i * 7919 % 256, i * 104729 % 256, i * 31 % 256));
+			}
+			bmp.Save(file, ImageFormat.Jpeg);
+		}
+		Field<TextBox>("txtCompression").Text = "30";
+		Shrink(file);
+		Field<TextBox>("txtCompression").Text = "100";
+		Shrink(file);
+		Assert.True(new FileInfo(Path.Combine(dir, "noisea.jpg")).Length < new FileInfo(Path.Combine(dir, "noisea1.jpg")).Length);
+	}
+
+	[Fact]
+	public void Shrink_SetsOutOfRangeBoxesBack()
+	{
+		Field<TextBox>("txtCompression").Text = "0";
+		Field<TextBox>("txtWidth").Text = "-5";
+		Field<TextBox>("txtHeight").Text = "-1";
+		Shrink();
+		Assert.Equal(new[] { "70", "0", "0" }, new[] { Field<TextBox>("txtCompression").Text, Field<TextBox>("txtWidth").Text, Field<TextBox>("txtHeight").Text });
+		Field<TextBox>("txtCompression").Text = "150";
+		Shrink();
+		Assert.Equal("100", Field<TextBox>("txtCompression").Text);
+		Assert.Empty(Messages);
+	}
+
+	[Fact]
+	public void Shrink_ReportsAFileThatIsNoImage_AndGoesOn()
+	{
+		string text = Path.Combine(dir, "notes.jpg");
+		File.WriteAllText(text, "not an image");
+		string file = Picture("next.jpg", 10, 8, ImageFormat.Jpeg);
+		Shrink(text, file);
+		Assert.Equal(2, Messages.Count);
+		Assert.Equal("Images have been modified successfully.", Messages[1]);
+		Assert.True(File.Exists(Path.Combine(dir, "nexta.jpg")));
+	}
 }
