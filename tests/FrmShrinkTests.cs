@@ -11,14 +11,14 @@ using Xunit;
 
 /// <summary>
 /// Drives a shown frmShrink through its own handlers, as its controls call them. Modal windows are
-/// closed by a WinForms timer: message boxes are recorded in Messages, a file dialog is answered.
+/// closed by a WinForms timer: message boxes are recorded in messages, a file dialog is answered.
 /// </summary>
 public class FrmShrinkTests : IDisposable
 {
 	const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 	readonly frmShrink form = new frmShrink();
 	readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-	readonly List<string> Messages = new List<string>();
+	readonly List<string> messages = new List<string>();
 
 	public FrmShrinkTests()
 	{
@@ -49,7 +49,7 @@ public class FrmShrinkTests : IDisposable
 					all.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = dialogAnswer;
 					all.OfType<Button>().First(b => b.Text == "Open").PerformClick();
 				} else {
-					Messages.Add((string)text.GetValue(open));
+					messages.Add((string)text.GetValue(open));
 					open.Close();
 				}
 			}
@@ -126,7 +126,7 @@ public class FrmShrinkTests : IDisposable
 		Call("btnAdd_Click", EventArgs.Empty, file);
 		Call("btnAdd_Click", EventArgs.Empty, file);
 		Assert.Equal(new[] { file }, Listed());
-		Assert.Empty(Messages);
+		Assert.Empty(messages);
 	}
 
 	[Fact]
@@ -142,14 +142,14 @@ public class FrmShrinkTests : IDisposable
 	{
 		Drop("/pics/a.jpg", "/pics/b.jpg", "/pics/c.jpg");
 		Call("removeItemToolStripMenuItem_Click", EventArgs.Empty);
-		Assert.Equal(new[] { "Please select an item to remove from the list." }, Messages);
+		Assert.Equal(new[] { "Please select an item to remove from the list." }, messages);
 		Assert.Equal(3, List.Items.Count);
 
 		List.Items[0].Selected = true;
 		List.Items[2].Selected = true;
 		Call("removeItemToolStripMenuItem_Click", EventArgs.Empty);
 		Assert.Equal(new[] { "/pics/b.jpg" }, Listed());
-		Assert.Single(Messages);
+		Assert.Single(messages);
 	}
 
 	[Fact]
@@ -160,7 +160,7 @@ public class FrmShrinkTests : IDisposable
 		Field<TextBox>("txtHeight").Text = "20";
 		Shrink(file);
 		Shrink(file);
-		Assert.Equal(new[] { "Images have been modified successfully.", "Images have been modified successfully." }, Messages);
+		Assert.Equal(new[] { "Images have been modified successfully.", "Images have been modified successfully." }, messages);
 		Assert.Equal(new Size(20, 15), SizeOf(Path.Combine(dir, "biga.jpg")));
 		Assert.True(File.Exists(Path.Combine(dir, "biga1.jpg")));
 		using (var copy = new Bitmap(Path.Combine(dir, "biga.jpg"))) {
@@ -231,7 +231,7 @@ public class FrmShrinkTests : IDisposable
 		Field<TextBox>("txtCompression").Text = "150";
 		Shrink();
 		Assert.Equal("100", Field<TextBox>("txtCompression").Text);
-		Assert.Empty(Messages);
+		Assert.Empty(messages);
 	}
 
 	[Fact]
@@ -241,8 +241,8 @@ public class FrmShrinkTests : IDisposable
 		File.WriteAllText(text, "not an image");
 		string file = Picture("next.jpg", 10, 8, ImageFormat.Jpeg);
 		Shrink(text, file);
-		Assert.Equal(2, Messages.Count);
-		Assert.Equal("Images have been modified successfully.", Messages[1]);
+		Assert.Equal(2, messages.Count);
+		Assert.Equal("Images have been modified successfully.", messages[1]);
 		Assert.True(File.Exists(Path.Combine(dir, "nexta.jpg")));
 	}
 }
