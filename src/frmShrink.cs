@@ -346,6 +346,7 @@ namespace ShrinkImages
 			
 			try {
 				objImgOriginal = new Bitmap(sFile);
+				Graphics objFormGraphics = CreateGraphics();
 				double dblScale = 1;
 				double dblTempScaleWidth, dblTempScaleHeight;
 
@@ -374,15 +375,16 @@ namespace ShrinkImages
 						objBMP = new Bitmap(
 							(int)Math.Round((objImgOriginal.Width * dblScale), MidpointRounding.AwayFromZero),
 							(int)Math.Round((objImgOriginal.Height * dblScale), MidpointRounding.AwayFromZero),
-							CreateGraphics());
+							objFormGraphics);
 					}
 					else {
-						objBMP = new Bitmap(objImgOriginal.Width, objImgOriginal.Height, CreateGraphics());
+						objBMP = new Bitmap(objImgOriginal.Width, objImgOriginal.Height, objFormGraphics);
 					}
 				} 
 				else {
-					objBMP = new Bitmap(objImgOriginal.Width, objImgOriginal.Height, CreateGraphics());
+					objBMP = new Bitmap(objImgOriginal.Width, objImgOriginal.Height, objFormGraphics);
 				}
+				objFormGraphics.Dispose();
 				
 				Graphics objGraphics= Graphics.FromImage(objBMP);
 				objGraphics.DrawImage(objImgOriginal, 0, 0, objBMP.Width, objBMP.Height);
@@ -399,8 +401,10 @@ namespace ShrinkImages
 
 				//Save the file
 				if (chkReplace.Checked) {
-					// The source bitmap holds the file open, so it must be disposed before the
-					// file can be deleted and overwritten.
+					// The image is encoded in memory first, so a save that fails leaves the original
+					// in place; the source bitmap holds the file open, so it must be disposed before
+					// the file can be deleted and overwritten.
+					objBMP.Save(new MemoryStream(), objCodecInfo, objEncoderParameters);
 					objImgOriginal.Dispose();
 					File.Delete(sFile);
 				} else {
@@ -430,6 +434,8 @@ namespace ShrinkImages
 				
 			}
 			catch (Exception ex) {
+				if (objBMP != null) { objBMP.Dispose(); }
+				if (objImgOriginal != null) { objImgOriginal.Dispose(); }
 				System.Windows.Forms.MessageBox.Show(ex.Message);
 			}
 		}

@@ -191,6 +191,16 @@ public class FrmShrinkTests : IDisposable
 		Shrink(file);
 		Assert.Equal(new[] { file }, Directory.GetFiles(dir));
 		Assert.Equal(new Size(20, 15), SizeOf(file));
+
+		// An icon can be read but not written back in its own format: the original stays.
+		string icon = Path.Combine(dir, "logo.ico");
+		using (var stream = File.Create(icon)) {
+			form.Icon.Save(stream);
+		}
+		byte[] before = File.ReadAllBytes(icon);
+		Shrink(icon);
+		Assert.Equal(3, messages.Count);
+		Assert.Equal(before, File.ReadAllBytes(icon));
 	}
 
 	[Fact]
