@@ -292,7 +292,7 @@ namespace ShrinkImages
 				if (DialogResult.OK == OpenFileDialog1.ShowDialog()) {
 					sFileNames.Clear();
 					sFileNames.AddRange(OpenFileDialog1.FileNames);
-					foreach (string strFile in sFileNames.ToArray()) {
+					foreach (string strFile in sFileNames) {
 						// Skips paths already listed so adding the same file twice does not
 						// process it twice.
 						if (listView1.FindItemWithText(strFile) == null) {
@@ -449,7 +449,7 @@ namespace ShrinkImages
 		{
 			sFileNames.Clear();
 			sFileNames.AddRange((string[])(e.Data.GetData(DataFormats.FileDrop)));
-			foreach (string strFile in sFileNames.ToArray()) {
+			foreach (string strFile in sFileNames) {
 				if (listView1.FindItemWithText(strFile) == null) {
 					listView1.Items.Add(strFile);
 				}
